@@ -128,6 +128,14 @@ namespace pos_interface
                     ConsoleMode();
                     break;
 
+                case "-t":
+                case "--task":
+                    if (IsServiceRunning())
+                        g.WriteLog("Service is running");
+                    else
+                        g.WriteLog("Service is not running");
+                    break;
+
 
                 default:
                     // Print the usage
@@ -637,7 +645,7 @@ namespace pos_interface
 
         static string FidelioDate()
         {
-            return DateTime.Now.ToString("ddMMyy");
+            return DateTime.Now.ToString("yyMMdd");
         }
         static string FidelioTime()
         {
