@@ -67,7 +67,7 @@ namespace pos_interface
 
                             try
                             {
-                                serviceController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 5000));
+                                serviceController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 5));
                             }
                             catch
                             {
@@ -109,7 +109,7 @@ namespace pos_interface
 
                             try
                             {
-                                serviceController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 5000));
+                                serviceController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, 5));
                             }
                             catch
                             {
@@ -196,6 +196,7 @@ namespace pos_interface
 
         static bool pleaseStop = false; 
         static List<Dictionary<string, string>> accounts = new List<Dictionary<string, string>>();
+        static object accountsLock = new object();
 
         #region Service Control Functions
         /// <summary>
@@ -373,7 +374,7 @@ namespace pos_interface
                             write(data);
 
                             // If it is only a heart beat (i=1) then ignore.
-                            if (i == 1)
+                            if (i == 1 && data.Length == 1)
                                 data = "";
                             else
                                 if (i < bytes.Length || i == 0)
@@ -408,14 +409,18 @@ namespace pos_interface
                         // need to make copy because it should be locked
                         try
                         {
-                            File.Copy(Path + @"external\satin-accounts.txt", Path + @"external\satin-accounts.tmp", true);
-                            accounts = loadAccounts(Path + @"external\satin-accounts.tmp");
+                            lock (accountsLock)
+                            {
+                                File.Copy(Path + @"external\satin-accounts.txt", Path + @"external\satin-accounts.tmp", true);
+                                accounts = loadAccounts(Path + @"external\satin-accounts.tmp");
+                            }
                         }
                         catch (Exception ex)
                         {
                             write("Error reading pos accounts file: " + ex.Message);
-                            client.Close();
                             response = "PA|ASUR|CTSERVER ERROR|";
+                            sck.Send(System.Text.Encoding.ASCII.GetBytes("\u0002" + response + "\u0003"));
+                            client.Close();
                             ok = false;
                             return;
                         }
@@ -441,6 +446,7 @@ namespace pos_interface
                                         // do a room search
                                         string pi = command["PI"];
                                         bool found = false;
+                                        response = "";
 
                                         int rnum = 0;
                                         if (int.TryParse(pi, out rnum))
@@ -582,8 +588,7 @@ namespace pos_interface
             {
                 write("Error with Connection: " + ex.Message);
                 if (client != null)
-                    if (client.Connected)
-                        client.Close();
+                    client.Close();
             }
         }
 

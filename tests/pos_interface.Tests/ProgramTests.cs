@@ -177,6 +177,12 @@ namespace pos_interface.Tests
 
             Assert.Equal(STX + "PL|ID1|WS2|SO3|RN101|G#A1001|GNJohn Smith|" + ETX, Send(c, "PR|PI101|ID1|WS2|SO3|"));
             Assert.Equal(STX + "PA|ID1|ASNG|CTINVALID ROOM|" + ETX, Send(c, "PR|PI999|ID1|"));
+
+            // two records in one read: the invalid room answer carries nothing of the link answer before it
+            string both = Send(c, "LS|" + ETX + STX + "PR|PI999|");
+            if (both.Split('\u0003').Length < 3)
+                both += Read(c);
+            Assert.EndsWith(ETX + STX + "PA|ASNG|CTINVALID ROOM|" + ETX, both);
         }
 
         [Fact]
@@ -215,12 +221,14 @@ namespace pos_interface.Tests
         }
 
         [Fact]
-        public void MissingAccountsFileIsLoggedAndClosesTheConnection()
+        public void MissingAccountsFileIsAnsweredAsServerErrorAndClosesTheConnection()
         {
             File.Delete(Path.Combine(home, "external", "satin-accounts.txt"));
             StartConsole();
+            TcpClient c = Connect();
 
-            Assert.Equal("", Send(Connect(), "PR|PI101|"));
+            Assert.Equal(STX + "PA|ASUR|CTSERVER ERROR|" + ETX, Send(c, "PR|PI101|"));
+            Assert.Equal("", Read(c));
             Assert.Contains("Error reading pos accounts file", Log());
         }
 
